@@ -300,7 +300,7 @@ namespace GetConfPC
             XmlTextReader textReader = null;
             try
             {
-                textReader = new XmlTextReader("GetConfPC.xml");
+                textReader = new XmlTextReader(File.OpenRead("GetConfPC.xml"));
             }
             catch (Exception ex)
             {

@@ -135,5 +135,14 @@ namespace GetConfPC.Tests
             Assert.Contains("Impossible d'écrire dans le fichier de résultat : ", console);
             Assert.Contains("\nAutres informations\n", console);
         }
+
+        [Fact]
+        public void MissingGetConfPCXmlIsReported()
+        {
+            string report = Run(null);
+
+            Assert.StartsWith("Erreur lors de la récupération du fichier GetConfPC.xml : ", report);
+            Assert.Contains("\nAutres informations\n", report);
+        }
     }
 }
