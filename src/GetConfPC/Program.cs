@@ -168,16 +168,16 @@ namespace GetConfPC
                 Type objectType = Type.GetTypeFromCLSID(new Guid("4CB43D7F-7EEE-4906-8698-60DA1C38F2FE"));                // https://msdn.microsoft.com/en-us/library/windows/desktop/aa387106(v=vs.85).aspx
                 UpdateSession updateSession = (UpdateSession)Activator.CreateInstance(objectType);                        // https://msdn.microsoft.com/en-us/library/windows/desktop/aa387291(v=vs.85).aspx
                 updateSession.CreateUpdateSearcher();        //https://msdn.microsoft.com/en-us/library/windows/desktop/aa386526(v=vs.85).aspx
-                IUpdateHistoryEntryCollection updeateHistoryEnrtyCollection = updateSession.QueryHistory(string.Empty, 0, 100);        //https://msdn.microsoft.com/en-us/library/windows/desktop/aa386914(v=vs.85).aspx
-                for (int i = 0; i < updeateHistoryEnrtyCollection.Count; i++)
+                IUpdateHistoryEntryCollection updateHistoryEntryCollection = updateSession.QueryHistory(string.Empty, 0, 100);        //https://msdn.microsoft.com/en-us/library/windows/desktop/aa386914(v=vs.85).aspx
+                for (int i = 0; i < updateHistoryEntryCollection.Count; i++)
                 {
                     try
                     {
-                        if (!string.IsNullOrEmpty(updeateHistoryEnrtyCollection[i].Title))
+                        if (!string.IsNullOrEmpty(updateHistoryEntryCollection[i].Title))
                         {
-                            if (updeateHistoryEnrtyCollection[i].Date.ToOADate() != 0)
+                            if (updateHistoryEntryCollection[i].Date.ToOADate() != 0)
                             {
-                                data.Add("      - " + updeateHistoryEnrtyCollection[i].Title + " (installé le " + updeateHistoryEnrtyCollection[i].Date.ToString("dd/MM/yyyy HH:mm") + ")");
+                                data.Add("      - " + updateHistoryEntryCollection[i].Title + " (installé le " + updateHistoryEntryCollection[i].Date.ToString("dd/MM/yyyy HH:mm") + ")");
                             }
                         }
                     }
