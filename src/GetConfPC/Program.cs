@@ -49,35 +49,35 @@ namespace GetConfPC
                     data.Add("");
 
                     // Pour chaque aKind, on parcours les lstInformationsARecuperer
-                    foreach (KeyValuePair<string, List<string>> aProperty in aKind.Value)
+                    foreach (KeyValuePair<string, List<string>> aClass in aKind.Value)
                     {
                         // On ajoute un différenciateur
                         data.Add("----------");
 
                         // On instancie un reader management pour récupérer l'aKind
-                        ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from " + aProperty.Key);
+                        ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from " + aClass.Key);
                         try
                         {
                             // Get des informations
                             ManagementObjectCollection collection = searcher.Get();
 
                             // Pour chaque information récupérée
-                            foreach (ManagementObject properties in collection)
+                            foreach (ManagementObject managementObject in collection)
                             {
                                 // On récupère les propriétés
-                                if (properties.Properties.Count > 0)
+                                if (managementObject.Properties.Count > 0)
                                 {
-                                    foreach (PropertyData property in properties.Properties)
+                                    foreach (PropertyData property in managementObject.Properties)
                                     {
                                         try
                                         {
                                             // si la liste des lstInformationsARecuperer est vide, on récupère toutes les lstInformationsARecuperer, sinon on le spécifie le nom de la propriété
-                                            if (aProperty.Value.Count.Equals(0) || aProperty.Value.Contains(property.Name))
+                                            if (aClass.Value.Count.Equals(0) || aClass.Value.Contains(property.Name))
                                             {
                                                 StringBuilder line = new StringBuilder();
 
                                                 // on récupère le nom
-                                                line.Append(aProperty.Key + "." + property.Name);
+                                                line.Append(aClass.Key + "." + property.Name);
                                                 line.Append(" : ");
 
                                                 if (property.Value != null && property.Value.ToString() != "")
@@ -294,7 +294,7 @@ namespace GetConfPC
         private static void SetInfosInDictionary()
         {
             string curKind = string.Empty;
-            string curProperty = string.Empty;
+            string curClass = string.Empty;
             bool isExample = false;
 
             XmlTextReader textReader = null;
@@ -330,18 +330,18 @@ namespace GetConfPC
                                     textReader.MoveToNextAttribute();
                                     isExample = bool.Parse(textReader.Value);
                                     textReader.MoveToNextAttribute();
-                                    curProperty = textReader.Value;
+                                    curClass = textReader.Value;
 
                                     if (!isExample)
                                     {
-                                        lstInformationsARecuperer[curKind].Add(curProperty, new List<string>());
+                                        lstInformationsARecuperer[curKind].Add(curClass, new List<string>());
                                     }
                                 }
                                 break;
                             case XmlNodeType.Text:
                                 if (!isExample)
                                 {
-                                    lstInformationsARecuperer[curKind][curProperty].Add(textReader.Value);
+                                    lstInformationsARecuperer[curKind][curClass].Add(textReader.Value);
                                 }
                                 break;
                         }
