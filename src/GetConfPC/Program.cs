@@ -88,8 +88,7 @@ namespace GetConfPC
                                                             string[] lstProperty = (string[])property.Value;
                                                             for (int i = 0; i < lstProperty.Length; i++)
                                                             {
-                                                                string theValue = lstProperty[i];
-                                                                line.Append(theValue + " ");
+                                                                line.Append(lstProperty[i] + " ");
                                                             }
                                                             break;
                                                         case "System.UInt16[]":
@@ -97,8 +96,7 @@ namespace GetConfPC
                                                             ushort[] lstUInt16Property = (ushort[])property.Value;
                                                             for (int i = 0; i < lstUInt16Property.Length; i++)
                                                             {
-                                                                ushort theValue = lstUInt16Property[i];
-                                                                line.Append(theValue + " ");
+                                                                line.Append(lstUInt16Property[i] + " ");
                                                             }
                                                             break;
                                                         default:
