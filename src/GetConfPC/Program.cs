@@ -48,13 +48,13 @@ namespace GetConfPC
                     data.Add("-----------------------------");
                     data.Add("");
 
-                    // Pour chaque aKind, on parcours les lstInformationsARecuperer
+                    // Pour chaque catégorie, on parcours les classes
                     foreach (KeyValuePair<string, List<string>> aClass in aKind.Value)
                     {
                         // On ajoute un différenciateur
                         data.Add("----------");
 
-                        // On instancie un reader management pour récupérer l'aKind
+                        // On instancie un reader management pour récupérer la classe
                         ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from " + aClass.Key);
                         try
                         {
@@ -71,7 +71,7 @@ namespace GetConfPC
                                     {
                                         try
                                         {
-                                            // si la liste des lstInformationsARecuperer est vide, on récupère toutes les lstInformationsARecuperer, sinon on le spécifie le nom de la propriété
+                                            // si la liste des propriétés est vide, on récupère toutes les propriétés, sinon on le spécifie le nom de la propriété
                                             if (aClass.Value.Count.Equals(0) || aClass.Value.Contains(property.Name))
                                             {
                                                 StringBuilder line = new StringBuilder();
